@@ -16,13 +16,8 @@ namespace IWS920Command.Tests
             return Process.Start(info);
         }
 
-        static Process StartProgram(params string[] args)
-        {
-            var all = new string[args.Length + 1];
-            all[0] = Path.Combine(AppContext.BaseDirectory, "iws920dsp.dll");
-            args.CopyTo(all, 1);
-            return Start("dotnet", all);
-        }
+        static Process StartProgram(params string[] args) =>
+            Start("dotnet", [Path.Combine(AppContext.BaseDirectory, "iws920dsp.dll"), .. args]);
 
         /// <summary>Runs the program on the stand-in board for the given seconds, then presses Enter; returns its last line.</summary>
         static string LastLineOnDevice(int heartRate, int seconds, params string[] options)
