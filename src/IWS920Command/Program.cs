@@ -239,7 +239,7 @@ namespace IWS920Command
 
             if (!sp.IsOpen)
                 return;
-            int length = sp.Read(recv_buffer, 0, sp.BytesToRead);
+            int length = sp.Read(recv_buffer, 0, Math.Min(sp.BytesToRead, recv_buffer.Length));
             for (int i = 0; i < length; i++)
             {
                 packet_buffer[packet_buffer_count] = recv_buffer[i];
