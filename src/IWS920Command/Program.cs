@@ -138,7 +138,7 @@ namespace IWS920Command
         /// Calculate heart rate and standard distribution of beat time.
         /// And print it to terminal with other useful values.
         /// </summary>
-        private static void betaDetected()
+        private static void beatDetected()
         {
             double average = 0, dist = 0;
             int i;
@@ -180,7 +180,7 @@ namespace IWS920Command
         /// Called when received 1 point of data.
         /// This function calculate times of partitions between peek and valley.
         /// </summary>
-        /// <see>betaDetected</see>
+        /// <see>beatDetected</see>
         /// <param name="value_r1">data of r channel after converted from analog.</param>
         /// <param name="value_r2">data of r channel after filtered.</param>
         /// <param name="value_ir1">data of ir channel after converted from analog.</param>
@@ -194,7 +194,7 @@ namespace IWS920Command
                 if ((++beatDistancesIndex) == BEAT_DISTANCE_AVERAGE_COUNT)
                     beatDistancesIndex = 0;
 
-                betaDetected();
+                beatDetected();
 
                 beat_distance = 0;
             }
